@@ -45,9 +45,7 @@ internal static class Program
             {
                 case "--login": if (i + 1 < args.Length) loginFilter = args[++i]; break;
                 case "--ini": if (i + 1 < args.Length) iniOverride = args[++i]; break;
-                // A value that is not a valid integer throws here and ends the program without an
-                // exit code chosen by this tool.
-                case "--timeout-ms": if (i + 1 < args.Length) timeoutMs = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
+                case "--timeout-ms": if (i + 1 < args.Length && !int.TryParse(args[++i], NumberStyles.Integer, CultureInfo.InvariantCulture, out timeoutMs)) { Console.Error.WriteLine("invalid --timeout-ms: " + args[i]); return 4; } break;
                 case "--json": json = true; break;
                 default:
                     Console.Error.WriteLine("unknown option: " + a);
