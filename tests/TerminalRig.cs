@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -24,17 +25,17 @@ internal sealed class TerminalRig : IDisposable
     /// </summary>
     public (int Pid, string Ini) Start(string title, string appDataId = null, string enabled = null)
     {
+        string data = appDataId != null ? Path.Combine(Root, "config", "MetaQuotes", "Terminal", appDataId)
+            : Path.Combine(Root, string.Format(CultureInfo.InvariantCulture, "portable{0}", terminals.Count));
         ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Stubs, "terminal"));
-        string data = Path.Combine(Root, "config", "MetaQuotes", "Terminal", appDataId ?? "");
-        if (appDataId == null)
-        {
-            data = Path.Combine(Root, "portable" + terminals.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            Directory.CreateDirectory(data);
-            File.Copy(psi.FileName, Path.Combine(data, "terminal"));
-            psi.FileName = Path.Combine(data, "terminal");
-        }
         psi.ArgumentList.Add(title);
         if (appDataId != null) psi.ArgumentList.Add(data);
+        else
+        {
+            Directory.CreateDirectory(data);
+            psi.FileName = Path.Combine(data, "terminal");
+            File.Copy(Path.Combine(Stubs, "terminal"), psi.FileName);
+        }
         string ini = Path.Combine(data, "config", "common.ini");
         if (enabled != null)
         {
@@ -43,7 +44,7 @@ internal sealed class TerminalRig : IDisposable
         }
         Process p = Process.Start(Environ(psi));
         terminals.Add(p);
-        string window = Path.Combine(Root, "windows", p.Id.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        string window = Path.Combine(Root, "windows", p.Id.ToString(CultureInfo.InvariantCulture));
         for (int i = 0; i < 100 && !File.Exists(window); i++) Thread.Sleep(50);
         return (p.Id, ini);
     }
