@@ -80,8 +80,8 @@ internal static class Program
             case "off":
                 return Apply(all[0], false, timeoutMs, json);
             case "toggle":
-                // Toggle aims at the opposite of the state read during discovery; a terminal whose
-                // file could not be read counts as off, so toggle asks for on.
+                // Toggle aims at the opposite of the state read during discovery; Apply refuses a
+                // terminal whose file could not be read.
                 return Apply(all[0], !all[0].Enabled, timeoutMs, json);
             default:
                 Console.Error.WriteLine("usage: MT5AlgoControl.exe {list|status|on|off|toggle} [--login N] [--ini path] [--timeout-ms N] [--json]");
@@ -96,6 +96,13 @@ internal static class Program
     /// </summary>
     private static int Apply(Terminal t, bool target, int timeoutMs, bool json)
     {
+        // A file that cannot be read gives no state to compare, and a flip then could turn the terminal
+        // the wrong way.
+        if (!ReadEnabled(t.IniPath, out t.Enabled))
+        {
+            Console.Error.WriteLine(string.Format(CultureInfo.InvariantCulture, "cannot read the Algo Trading state from '{0}'", t.IniPath));
+            return 3;
+        }
         if (t.Enabled == target)
         {
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "already {0} (no change)", target ? "ON" : "OFF"));

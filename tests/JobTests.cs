@@ -78,6 +78,10 @@ public sealed class JobTests
             (int Code, string Out, string Err) r = rig.Run("on");
             Assert.Equal(0, r.Code);
             Assert.Equal("already ON (no change)\n", r.Out);
+            // An unreadable file is no state: neither "off" may claim it nor "on" flip the terminal.
+            string missing = Path.Combine(rig.Root, "missing.ini");
+            Assert.Equal((3, "", "cannot read the Algo Trading state from '" + missing + "'\n"), rig.Run("off", "--ini", missing));
+            Assert.Equal(3, rig.Run("on", "--ini", missing).Code);
             // A posted command is handled after the tool has ended, so give it time to show.
             Thread.Sleep(500);
             Assert.Contains("Enabled=1", TerminalRig.ReadIni(t.Ini));
